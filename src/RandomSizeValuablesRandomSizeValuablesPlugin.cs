@@ -85,7 +85,7 @@ namespace ZALDEDEX.RandomSizeValuables
                 if (harmony != null)
                 {
                     // Removes only the patches made under this plugin's Harmony id.
-                    harmony.UnpatchSelf();
+                    harmony.UnpatchAll(harmony.Id);
                 }
             }
             catch (Exception ex)
