@@ -2,6 +2,7 @@
 // spawn its valuables on two levels, one after the other. The argument picks the game mode:
 // SinglePlayer (the default), MultiplayerHost or MultiplayerClient.
 using System;
+using System.Linq;
 using UnityEngine;
 using UnityEngine.AI;
 using ZALDEDEX.RandomSizeValuables;
@@ -24,7 +25,21 @@ public static class Program
 
             foreach (ValuableObject valuable in valuables)
             {
-                Console.WriteLine($"{valuable.gameObject.name,-18} {valuable.volumeType,-8} scale {valuable.transform.localScale} value {valuable.dollarValueCurrent:0}");
+                int type = (int)valuable.volumeType;
+                string resized = IsResized(valuable)
+                    ? $"  resized: scale x{valuable.transform.localScale.y / ValuableDirector.Sizes[type].y:0.00}, value {ValuableDirector.Values[type]:0} -> {valuable.dollarValueCurrent:0}"
+                    : string.Empty;
+                Console.WriteLine($"{valuable.gameObject.name,-18} {valuable.volumeType,-8} scale {valuable.transform.localScale} value {valuable.dollarValueCurrent:0}{resized}");
+            }
+
+            ValuableObject[] resizedValuables = valuables.Where(IsResized).ToArray();
+            ValuableObject unresized = valuables.FirstOrDefault(v => !IsResized(v));
+
+            if (resizedValuables.Length > 0 && unresized != null)
+            {
+                ValuableObject held = resizedValuables[0];
+                held.GetComponent<PhysGrabObject>().grabbed = true;
+                Console.WriteLine($"The same hit of 100: held resized {held.gameObject.name} lost {Hit(held, 100f):0.##}, unresized {unresized.gameObject.name} lost {Hit(unresized, 100f):0.##}");
             }
 
             foreach (ValuableObject valuable in valuables)
@@ -68,6 +83,19 @@ public static class Program
         }
 
         return director;
+    }
+
+    public static bool IsResized(ValuableObject valuable)
+    {
+        return valuable.transform.localScale.y != ValuableDirector.Sizes[(int)valuable.volumeType].y;
+    }
+
+    // Hits the valuable through the game's impact detector and returns what it lost.
+    public static float Hit(ValuableObject valuable, float valueLost)
+    {
+        float before = valuable.dollarValueCurrent;
+        valuable.GetComponent<PhysGrabObjectImpactDetector>().Break(valueLost);
+        return before - valuable.dollarValueCurrent;
     }
 
     private static T Place<T>(string name, Vector3 position) where T : Component, new()

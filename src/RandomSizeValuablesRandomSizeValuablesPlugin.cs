@@ -1021,4 +1021,63 @@ namespace ZALDEDEX.RandomSizeValuables
             }
         }
     }
+
+    [HarmonyPatch(typeof(ValuableDirector), "Spawn")]
+    internal static class ValuableDirectorSpawnPatch
+    {
+        private static void Postfix(PrefabRef valuable, ValuableVolume volume, GameObject __result)
+        {
+            try
+            {
+                float scaleMultiplier;
+                float valueMultiplier;
+                string normalizedName;
+
+                if (__result == null || !VariantSelector.TryCreateVariant(valuable, volume, out scaleMultiplier, out valueMultiplier, out normalizedName))
+                {
+                    return;
+                }
+
+                __result.transform.localScale = __result.transform.localScale * scaleMultiplier;
+
+                ValuableObject valuableObject = __result.GetComponent<ValuableObject>();
+                float value = ReflectionUtil.GetFloat(valuableObject, "dollarValueCurrent", 0f) * valueMultiplier;
+                ReflectionUtil.SetFloat(valuableObject, "dollarValueOriginal", ReflectionUtil.GetFloat(valuableObject, "dollarValueOriginal", 0f) * valueMultiplier);
+                ReflectionUtil.SetFloat(valuableObject, "dollarValueCurrent", value);
+
+                // Set once at spawn, so it holds for the valuable's whole life: a hit takes
+                // 1/multiplier of its value, and only the top of the range, 10.01, makes it
+                // unbreakable.
+                PhysGrabObjectImpactDetector impactDetector = __result.GetComponent<PhysGrabObjectImpactDetector>();
+                float breakResistance = Mathf.Max(1f, RandomSizeValuablesPlugin.BreakResistanceMultiplier.Value);
+
+                if (breakResistance >= 10.01f)
+                {
+                    ReflectionUtil.SetBool(impactDetector, "isIndestructible", true);
+                }
+                else
+                {
+                    ReflectionUtil.SetFloat(impactDetector, "fragility", ReflectionUtil.GetFloat(impactDetector, "fragility", 1f) / breakResistance);
+                }
+
+                VariantState.Register(new ScaledValuableInfo
+                {
+                    ValuableObject = valuableObject,
+                    PhysGrabObject = __result.GetComponent<PhysGrabObject>(),
+                    ImpactDetector = impactDetector,
+                    NormalizedName = normalizedName,
+                    RestorableValue = value,
+                    InitialPosition = __result.transform.position,
+                    InitialRotation = __result.transform.rotation
+                });
+                VariantState.AppliedVariantCount++;
+
+                RandomSizeValuablesPlugin.Log.LogInfo($"Applied variant: name={normalizedName}, scale={scaleMultiplier:0.##}, value={valueMultiplier:0.##}");
+            }
+            catch (Exception ex)
+            {
+                RandomSizeValuablesPlugin.Log.LogError($"Failure: Spawn Postfix\n{ex}");
+            }
+        }
+    }
 }
