@@ -42,6 +42,15 @@ public static class Program
                 Console.WriteLine($"The same hit of 100: held resized {held.gameObject.name} lost {Hit(held, 100f):0.##}, unresized {unresized.gameObject.name} lost {Hit(unresized, 100f):0.##}");
             }
 
+            if (resizedValuables.Length > 1)
+            {
+                ValuableObject untouched = resizedValuables[1];
+                Vector3 from = untouched.transform.position;
+                float before = untouched.dollarValueCurrent;
+                Hit(untouched, 100f);
+                Console.WriteLine($"Never-grabbed resized {untouched.gameObject.name}: was at {from}, now at {untouched.transform.position}; value {before:0} before the hit, {untouched.dollarValueCurrent:0} after the relocation");
+            }
+
             foreach (ValuableObject valuable in valuables)
             {
                 UnityEngine.Object.Destroy(valuable.gameObject);

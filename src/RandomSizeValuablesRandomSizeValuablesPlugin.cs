@@ -444,7 +444,7 @@ namespace ZALDEDEX.RandomSizeValuables
                     RestoreValue(info);
                 }
 
-                if (RestoreDamageStateAfterRelocate.Value)
+                if (RelocateOnDamaged.Value && RestoreDamageStateAfterRelocate.Value)
                 {
                     RestoreDamageState(info);
                 }
@@ -1077,6 +1077,43 @@ namespace ZALDEDEX.RandomSizeValuables
             catch (Exception ex)
             {
                 RandomSizeValuablesPlugin.Log.LogError($"Failure: Spawn Postfix\n{ex}");
+            }
+        }
+    }
+
+    [HarmonyPatch(typeof(PhysGrabObjectImpactDetector), "Break")]
+    internal static class PhysGrabObjectImpactDetectorBreakPatch
+    {
+        private static void Prefix(PhysGrabObjectImpactDetector __instance, out float __state)
+        {
+            __state = 0f;
+
+            try
+            {
+                __state = ReflectionUtil.GetFloat(__instance.GetComponent<ValuableObject>(), "dollarValueCurrent", 0f);
+            }
+            catch (Exception ex)
+            {
+                RandomSizeValuablesPlugin.Log.LogError($"Failure: Break Prefix\n{ex}");
+            }
+        }
+
+        private static void Postfix(PhysGrabObjectImpactDetector __instance, float __state)
+        {
+            try
+            {
+                ScaledValuableInfo info;
+
+                // Valuables that are not tracked are left to the game.
+                if (VariantState.TryGet(__instance.GetComponent<PhysGrabObject>(), out info))
+                {
+                    float afterValue = ReflectionUtil.GetFloat(info.ValuableObject, "dollarValueCurrent", __state);
+                    RandomSizeValuablesPlugin.TryRelocateAfterUngrabbedValueLoss(info, __state, afterValue);
+                }
+            }
+            catch (Exception ex)
+            {
+                RandomSizeValuablesPlugin.Log.LogError($"Failure: Break Postfix\n{ex}");
             }
         }
     }
