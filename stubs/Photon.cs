@@ -4,7 +4,7 @@ using System;
 
 namespace Photon.Pun
 {
-    public enum RpcTarget { All, Others, MasterClient }
+    public enum RpcTarget { Others }
 
     public class PhotonView : UnityEngine.MonoBehaviour
     {
