@@ -556,7 +556,7 @@ namespace ZALDEDEX.RandomSizeValuables
         /// </summary>
         private static bool IsSafePoint(Vector3 position, ScaledValuableInfo info)
         {
-            NavMeshHit navMeshHit = new NavMeshHit();
+            NavMeshHit navMeshHit;
 
             // The point must lie within 5 units of the NavMesh, in any area.
             if (!NavMesh.SamplePosition(position, out navMeshHit, 5f, NavMesh.AllAreas))
@@ -620,7 +620,7 @@ namespace ZALDEDEX.RandomSizeValuables
                 // The field writes above only change this machine, so the host sends the restored
                 // value to the other clients. The RPC name must match the method on the game's
                 // component.
-                photonView.RPC("DollarValueSetRPC", Photon.Pun.RpcTarget.Others, new object[] { info.RestorableValue });
+                photonView.RPC("DollarValueSetRPC", RpcTarget.Others, new object[] { info.RestorableValue });
             }
         }
 
