@@ -66,12 +66,9 @@ public class PhysGrabObjectImpactDetector : MonoBehaviour
     public bool isIndestructible;
     // What a hit takes off is multiplied by this.
     public float fragility = 1f;
-    public float impactDisabledTime;
 
-    public void ImpactDisable(float time)
-    {
-        impactDisabledTime = time;
-    }
+    // Hits come only from whoever calls Break, so there is nothing here to pause.
+    public void ImpactDisable(float time) { }
 
     // A hit takes value off the valuable, never below 0, and nothing while it is indestructible;
     // at 0 the object is dead.

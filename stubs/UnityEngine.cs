@@ -11,7 +11,7 @@ namespace UnityEngine
 {
     public enum HideFlags { HideAndDontSave = 61 }
 
-    public enum QueryTriggerInteraction { Ignore, Collide }
+    public enum QueryTriggerInteraction { Ignore }
 
     public class Object
     {
@@ -126,8 +126,6 @@ namespace UnityEngine
 
     public class BoxCollider : Component
     {
-        public bool isTrigger;
-
         public Bounds bounds => new Bounds(transform.position, transform.localScale);
     }
 
@@ -238,12 +236,11 @@ namespace UnityEngine
     {
         public const int AllLayers = -1;
 
-        // Every collider is on every layer, and the box is taken as unrotated.
+        // Every collider is on every layer and none is a trigger, and the box is taken as unrotated.
         public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             Bounds box = new Bounds(center, halfExtents * 2f);
-            return Object.FindObjectsOfType<BoxCollider>()
-                .Any(c => (!c.isTrigger || queryTriggerInteraction == QueryTriggerInteraction.Collide) && c.bounds.Intersects(box));
+            return Object.FindObjectsOfType<BoxCollider>().Any(c => c.bounds.Intersects(box));
         }
     }
 }
